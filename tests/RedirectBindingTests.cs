@@ -27,8 +27,8 @@ namespace SelreRix.SSIS.SourceAdapters.Setup.Tests
         public RedirectBindingTests()
         {
             Environment.SetEnvironmentVariable("windir", windir);
-            plainConfig = Write(@"Framework/v2.0.50727/CONFIG", NoRuntime);
-            redirectedConfig = Write(@"Framework64/v4.0.30319/Config", OldRedirect);
+            plainConfig = Write("Framework/v2.0.50727/CONFIG", NoRuntime);
+            redirectedConfig = Write("Framework64/v4.0.30319/Config", OldRedirect);
         }
 
         public void Dispose()
