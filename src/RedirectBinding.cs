@@ -93,13 +93,19 @@ namespace SelreRix.SSIS.SourceAdapters.Setup
                 GetEnvironmentVariable("windir") ?? @"C:\windows", "Microsoft.NET");
             string[] machineConfigs = System.IO.Directory.GetFiles(frameworkPath, "machine.config",
                 System.IO.SearchOption.AllDirectories);
+            // Backups left by an earlier install are deleted first, so Rollback restores only the
+            // files that this install backs up.
+            foreach (string oldBackup in System.IO.Directory.GetFiles(frameworkPath, "machine.config.del_bak",
+                System.IO.SearchOption.AllDirectories))
+            {
+                File.Delete(oldBackup);
+            }
             foreach (string configFile in machineConfigs)
             {
                 //try to make a backup first
                 try
                 {
-                    // The ".del_bak" suffix must match the pattern Rollback searches for. An older
-                    // backup is overwritten.
+                    // The ".del_bak" suffix must match the pattern Rollback searches for.
                     File.Copy(configFile, configFile + ".del_bak", true);
                 }
                 catch (Exception) 

@@ -55,31 +55,41 @@ namespace SelreRix.SSIS.SourceAdapters.Setup
                 // This starts a separate instance through COM. Every exit path must quit and
                 // release it.
                 DTE2 dte2 = (DTE2)Activator.CreateInstance(typ);
-                ToolBox toolBox = (ToolBox)dte2.Windows.Item(EnvDTE.Constants.vsWindowKindToolbox).Object;
-                foreach (ToolBoxTab2 tab in toolBox.ToolBoxTabs)
+                try
                 {
-                    // The tab name is compared case-insensitively, but the item name must match
-                    // exactly.
-                    if (tab.Name.ToLower() == "data flow sources")
+                    ToolBox toolBox = (ToolBox)dte2.Windows.Item(EnvDTE.Constants.vsWindowKindToolbox).Object;
+                    foreach (ToolBoxTab2 tab in toolBox.ToolBoxTabs)
                     {
-                        tab.Activate();
-                        foreach (ToolBoxItem2 item in tab.ToolBoxItems)
+                        // The tab name is compared case-insensitively, but the item name must match
+                        // exactly.
+                        if (tab.Name.ToLower() == "data flow sources")
                         {
-                            if (item.Name == "DFS 2008")
+                            tab.Activate();
+                            foreach (ToolBoxItem2 item in tab.ToolBoxItems)
                             {
-                                // Only the first match is deleted, and the search ends there.
-                                item.Delete();
-                                dte2.Quit();
-                                Marshal.ReleaseComObject(dte2);
-                                return true;
+                                if (item.Name == "DFS 2008")
+                                {
+                                    // Only the first match is deleted, and the search ends there.
+                                    item.Delete();
+                                    dte2.Quit();
+                                    Marshal.ReleaseComObject(dte2);
+                                    return true;
+                                }
                             }
                         }
                     }
+                    // Reached when nothing matched. The instance is still quit and released.
+                    dte2.Quit();
+                    Marshal.ReleaseComObject(dte2);
+                    return false;
                 }
-                // Reached when nothing matched. The instance is still quit and released.
-                dte2.Quit();
-                Marshal.ReleaseComObject(dte2);
-                return false;
+                catch
+                {
+                    // A failing COM call also quits and releases the instance before it is rethrown.
+                    dte2.Quit();
+                    Marshal.ReleaseComObject(dte2);
+                    throw;
+                }
             }
             else
                 return false;

@@ -20,6 +20,7 @@ namespace SelreRix.SSIS.SourceAdapters.Setup.Tests
         const string OldRedirect = "<configuration>" + Entry +
             "<bindingRedirect oldVersion=\"0.0.0.1-1.0.5.9\" newVersion=\"1.0.6.0\" />" +
             "</dependentAssembly></assemblyBinding></runtime></configuration>";
+        const string NoRedirect = "<configuration>" + Entry + "</dependentAssembly></assemblyBinding></runtime></configuration>";
 
         readonly string windir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly string plainConfig, redirectedConfig;
@@ -84,16 +85,31 @@ namespace SelreRix.SSIS.SourceAdapters.Setup.Tests
         }
 
         [Fact]
+        public void RollbackAfterAFailedReinstallKeepsChangesMadeSinceTheEarlierInstall()
+        {
+            new RedirectBinding().Install(new Hashtable());
+            File.WriteAllText(redirectedConfig, NoRuntime);
+            // Files in Microsoft.NET itself are listed before those in its subfolders.
+            Write("", NoRedirect);
+
+            IDictionary state = new Hashtable();
+            RedirectBinding installer = new RedirectBinding();
+            Assert.Throws<Exception>(() => installer.Install(state));
+            installer.Rollback(state);
+
+            Assert.Equal(NoRuntime, File.ReadAllText(redirectedConfig));
+        }
+
+        [Fact]
         public void InstallFailsOnAnEntryWithoutRedirectAndLeavesThatConfigUnchanged()
         {
             Directory.Delete(windir, true);
-            string noRedirect = "<configuration>" + Entry + "</dependentAssembly></assemblyBinding></runtime></configuration>";
-            string broken = Write("Framework/v2.0.50727/CONFIG", noRedirect);
+            string broken = Write("Framework/v2.0.50727/CONFIG", NoRedirect);
 
             Exception x = Assert.Throws<Exception>(() => new RedirectBinding().Install(new Hashtable()));
 
             Assert.Equal("Failed to update machine configuration.", x.Message);
-            Assert.Equal(noRedirect, File.ReadAllText(broken));
+            Assert.Equal(NoRedirect, File.ReadAllText(broken));
         }
     }
 }
