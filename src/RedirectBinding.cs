@@ -71,14 +71,14 @@ namespace SelreRix.SSIS.SourceAdapters.Setup
             // machine.config in any subfolder of Microsoft.NET.
             string frameworkPath = Path.Combine(System.Environment.
                 GetEnvironmentVariable("windir") ?? @"C:\windows", "Microsoft.NET");
-            string[] machineConfigs = System.IO.Directory.GetFiles(frameworkPath, "machine.config.del_bak",
+            string[] backupFiles = System.IO.Directory.GetFiles(frameworkPath, "machine.config.del_bak",
                 System.IO.SearchOption.AllDirectories);
-            foreach (string configFile in machineConfigs)
+            foreach (string backupFile in backupFiles)
             {
                 try 
                 {
-                    File.Copy(configFile, Path.Combine(Path.GetDirectoryName(configFile), "machine.config"), true);
-                    File.Delete(configFile);
+                    File.Copy(backupFile, Path.Combine(Path.GetDirectoryName(backupFile), "machine.config"), true);
+                    File.Delete(backupFile);
                 }
                 catch 
                 {
