@@ -155,9 +155,9 @@ namespace SelreRix.SSIS.SourceAdapters.Setup
                 }
                 // The identity is matched by name alone. Its publicKeyToken and culture are not
                 // compared.
-                XmlNode dependenciesNode = doc.SelectSingleNode("configuration/runtime/urn:assemblyBinding" +
+                XmlNode assemblyIdentityNode = doc.SelectSingleNode("configuration/runtime/urn:assemblyBinding" +
                     "/urn:dependentAssembly/urn:assemblyIdentity[@name=\"" + name + "\"]", namespaceManager);
-                if (dependenciesNode == null)
+                if (assemblyIdentityNode == null)
                 {
                     // This is looked up again because the earlier result is null when the element
                     // was just created.
@@ -181,7 +181,7 @@ namespace SelreRix.SSIS.SourceAdapters.Setup
                 {
                     // An existing entry must already hold a bindingRedirect with both attributes.
                     // Otherwise this throws, and the error is reported as the exception below.
-                    XmlNode bindingNode = dependenciesNode.ParentNode.SelectSingleNode("urn:bindingRedirect", namespaceManager);
+                    XmlNode bindingNode = assemblyIdentityNode.ParentNode.SelectSingleNode("urn:bindingRedirect", namespaceManager);
                     bindingNode.Attributes["oldVersion"].Value = oldVersion;
                     bindingNode.Attributes["newVersion"].Value = newVersion;
                 }
