@@ -165,14 +165,14 @@ namespace SelreRix.SSIS.SourceAdapters.Setup
                         namespaceManager);
                     XmlNode newDependentAssemblyNode = doc.CreateElement("", "dependentAssembly",
                         "urn:schemas-microsoft-com:asm.v1");
-                    XmlNode newAssemblyIdentity = doc.CreateElement("", "assemblyIdentity",
+                    XmlElement newAssemblyIdentity = doc.CreateElement("", "assemblyIdentity",
                         "urn:schemas-microsoft-com:asm.v1");
-                    ((XmlElement)newAssemblyIdentity).SetAttribute("name", name);
-                    ((XmlElement)newAssemblyIdentity).SetAttribute("publicKeyToken", publicKey);
-                    ((XmlElement)newAssemblyIdentity).SetAttribute("culture", culture);
-                    XmlNode newBindingNode = doc.CreateElement("", "bindingRedirect", "urn:schemas-microsoft-com:asm.v1");
-                    ((XmlElement)newBindingNode).SetAttribute("oldVersion", oldVersion);
-                    ((XmlElement)newBindingNode).SetAttribute("newVersion", newVersion);
+                    newAssemblyIdentity.SetAttribute("name", name);
+                    newAssemblyIdentity.SetAttribute("publicKeyToken", publicKey);
+                    newAssemblyIdentity.SetAttribute("culture", culture);
+                    XmlElement newBindingNode = doc.CreateElement("", "bindingRedirect", "urn:schemas-microsoft-com:asm.v1");
+                    newBindingNode.SetAttribute("oldVersion", oldVersion);
+                    newBindingNode.SetAttribute("newVersion", newVersion);
                     newDependentAssemblyNode.AppendChild(newAssemblyIdentity);
                     newDependentAssemblyNode.AppendChild(newBindingNode);
                     assemblyBindingNode.AppendChild(newDependentAssemblyNode);
