@@ -49,12 +49,12 @@ namespace SelreRix.SSIS.SourceAdapters.Setup
         /// </summary>
         bool RemoveFromToolbox()
         {
-            Type typ = System.Type.GetTypeFromProgID(@"VisualStudio.DTE.9.0");
-            if (typ != null)
+            Type dteType = System.Type.GetTypeFromProgID(@"VisualStudio.DTE.9.0");
+            if (dteType != null)
             {
                 // This starts a separate instance through COM. Every exit path must quit and
                 // release it.
-                DTE2 dte2 = (DTE2)Activator.CreateInstance(typ);
+                DTE2 dte2 = (DTE2)Activator.CreateInstance(dteType);
                 try
                 {
                     ToolBox toolBox = (ToolBox)dte2.Windows.Item(EnvDTE.Constants.vsWindowKindToolbox).Object;
